@@ -126,11 +126,11 @@ public partial class MainWindow
                     await SaveAudioSettingsAsync(payload);
                     break;
                 case "getWeChatCollectorStatus":
-                    await SendWeChatCollectorStatusAsync();
+                    await RefreshWeChatCollectorUiStateAsync();
                     break;
                 case "setWeChatCollector":
                     await SetWeChatCollectorAsync(payload);
-                    await SendWeChatCollectorStatusAsync();
+                    await RefreshWeChatCollectorUiStateAsync();
                     break;
                 case "setMediaCapture":
                     await SetMediaCaptureAsync(payload);
@@ -157,7 +157,7 @@ public partial class MainWindow
                     await RecordPostLiveOutcomeAsync(payload);
                     break;
                 case "requestBigBoard":
-                    await RequestBigBoardAsync(payload);
+                    await RunBigBoardAudioProbeAsync(payload);
                     break;
                 case "getAiSongStatus":
                     await SendAiSongStatusAsync();

@@ -50,3 +50,89 @@ internal sealed record ProgressiveReminderTransition(ProgressiveReminderTransiti
     public static ProgressiveReminderTransition Ignore(string reason, ProgressiveReminderSnapshot? current = null)
         => new(ProgressiveReminderTransitionKind.Ignored, current, reason, false, false);
 }
+
+internal sealed class ProgressiveReminderController(ProgressiveReminderOptions options)
+{
+    private readonly List<ProgressiveReminderUpdate> queue = [];
+    private readonly Queue<string> terminalOrder = new();
+    private readonly HashSet<string> terminalIds = new(StringComparer.Ordinal);
+
+    public ProgressiveReminderSnapshot? Current { get; private set; }
+
+    public ProgressiveReminderTransition Accept(ProgressiveReminderUpdate update, long nowMs)
+    {
+        if (update.ExpiresAtMs > 0 && update.ExpiresAtMs <= nowMs) return ProgressiveReminderTransition.Ignore("expired", Current);
+        if (terminalIds.Contains(update.ReminderId)) return ProgressiveReminderTransition.Ignore("completed", Current);
+        if (Current is null) return Render(update, nowMs);
+        if (Current.Update.ReminderId != update.ReminderId)
+        {
+            queue.RemoveAll(item => item.ReminderId == update.ReminderId);
+            queue.Add(update);
+            // Stable sort: among equal priorities the earlier arrival stays first.
+            var ordered = queue.OrderByDescending(item => item.Priority).Take(options.MaxQueuedReminders).ToList();
+            queue.Clear();
+            queue.AddRange(ordered);
+            return queue.Contains(update)
+                ? new(ProgressiveReminderTransitionKind.Queued, Current, "queued", false, false)
+                : ProgressiveReminderTransition.Ignore("queue_full", Current);
+        }
+        if (update.Version <= Current.Update.Version) return ProgressiveReminderTransition.Ignore("stale_version", Current);
+        if (Current.State == ProgressiveReminderDisplayState.DirectionsPending && ReminderPresentationPolicy.HasCompleteDirections(update.Directions))
+        {
+            Current = Current with
+            {
+                Update = update,
+                State = ProgressiveReminderDisplayState.CombinedVisible,
+                VisibleUntilMs = Cap(Current.ShownAtMs, nowMs + options.CombinedVisibleMs)
+            };
+            return new(ProgressiveReminderTransitionKind.DirectionRevealed, Current, "directions_complete", false, true);
+        }
+        Current = Current with { Update = update };
+        return new(ProgressiveReminderTransitionKind.Merged, Current, "newer_version", false, false);
+    }
+
+    public ProgressiveReminderTransition Tick(long nowMs)
+    {
+        if (Current is null)
+        {
+            queue.RemoveAll(item => item.ExpiresAtMs > 0 && item.ExpiresAtMs <= nowMs);
+            if (queue.Count == 0) return ProgressiveReminderTransition.Ignore("idle");
+            var next = queue[0];
+            queue.RemoveAt(0);
+            return Render(next, nowMs);
+        }
+        if (Current.State == ProgressiveReminderDisplayState.DirectionsPending && nowMs >= Current.DirectionDeadlineMs)
+        {
+            Current = Current with { State = ProgressiveReminderDisplayState.MainVisible, DirectionWindowClosed = true };
+            return new(ProgressiveReminderTransitionKind.Merged, Current, "direction_timeout", false, false);
+        }
+        if (nowMs < Current.VisibleUntilMs) return ProgressiveReminderTransition.Ignore("visible", Current);
+        var finished = Current;
+        Current = null;
+        terminalIds.Add(finished.Update.ReminderId);
+        terminalOrder.Enqueue(finished.Update.ReminderId);
+        while (terminalOrder.Count > options.TerminalCacheSize) terminalIds.Remove(terminalOrder.Dequeue());
+        return new(ProgressiveReminderTransitionKind.Completed, finished with { State = ProgressiveReminderDisplayState.Hidden }, "visible_time_over", false, false);
+    }
+
+    public static ProgressiveReminderUpdate ToUpdate(LocalCoachReminder reminder) => new(
+        reminder.ReminderId, reminder.EventId, reminder.TargetAudienceId, reminder.EventType, reminder.Priority,
+        reminder.CreatedAtMs, reminder.ExpiresAtMs, reminder.MainText, reminder.CharacterState,
+        ReminderPresentationPolicy.NormalizeDirections(reminder.Directions.Select(item =>
+            new ReminderDirectionPayload(item.DirectionType, item.Reason, item.ActionText, item.ExampleText, item.Rank))),
+        reminder.Version, reminder.Phase, ReminderPresentationPolicy.ShouldExpectDirections(reminder.EventType));
+
+    private ProgressiveReminderTransition Render(ProgressiveReminderUpdate update, long nowMs)
+    {
+        var complete = ReminderPresentationPolicy.HasCompleteDirections(update.Directions);
+        var state = complete
+            ? ProgressiveReminderDisplayState.CombinedVisible
+            : update.ExpectsDirections ? ProgressiveReminderDisplayState.DirectionsPending : ProgressiveReminderDisplayState.MainVisible;
+        var visibleMs = state == ProgressiveReminderDisplayState.CombinedVisible ? options.CombinedVisibleMs : options.MainVisibleMs;
+        var deadline = state == ProgressiveReminderDisplayState.DirectionsPending ? nowMs + options.DirectionTimeoutMs : 0;
+        Current = new ProgressiveReminderSnapshot(update, state, nowMs, Cap(nowMs, nowMs + visibleMs), deadline, false);
+        return new(ProgressiveReminderTransitionKind.Rendered, Current, "rendered", true, false);
+    }
+
+    private long Cap(long shownAtMs, long untilMs) => Math.Min(untilMs, shownAtMs + options.MaxTotalVisibleMs);
+}

@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace ZalvoBex.Windows;
+
+public partial class App : Application
+{
+}

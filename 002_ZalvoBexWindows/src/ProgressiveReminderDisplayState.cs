@@ -1,0 +1,9 @@
+namespace ZalvoBex.Windows;
+
+internal enum ProgressiveReminderDisplayState
+{
+    Hidden,
+    MainVisible,
+    DirectionsPending,
+    CombinedVisible
+}

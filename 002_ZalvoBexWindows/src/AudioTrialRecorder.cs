@@ -63,9 +63,10 @@ public sealed class AudioTrialRecorder
                 samples[count++] = mono;
             }
             if (count < samples.Length) return;
+            // The result is in place before IsRunning turns false, so a poller never misses it.
+            Result = new AudioTrialAnalyzer().Analyze(samples, count, sampleRate);
             capture.StopRecording();
             capture = null;
-            Result = new AudioTrialAnalyzer().Analyze(samples, count, sampleRate);
         }
     }
 }

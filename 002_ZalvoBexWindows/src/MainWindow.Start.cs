@@ -64,7 +64,8 @@ public partial class MainWindow
 
     protected override void OnClosing(CancelEventArgs e)
     {
-        if (!forceCloseRequested)
+        // Without a page to confirm the exit, the window closes directly.
+        if (!forceCloseRequested && WebView.CoreWebView2 is not null)
         {
             e.Cancel = true;
             _ = SendAsync("confirmExit", new { });

@@ -1,3 +1,4 @@
+using System.Text.Json;
 using AiVirtualMixer.Contract.LocalCoach;
 using ZalvoBex.Windows;
 using static ZalvoBex.Tests.Reminders;
@@ -100,17 +101,16 @@ public class ProgressiveReminderControllerTests
     [Fact]
     public void ToUpdateNormalizesWireReminder()
     {
-        var update = ProgressiveReminderController.ToUpdate(new LocalCoachReminder
-        {
-            ReminderId = "r1", EventType = "high_value_question", Priority = 78, MainText = "小美在问价格", Version = 2,
-            Directions =
-            [
-                new LocalCoachReminderDirection("room", "带动全场", "抛给全场", "大家觉得呢", 1),
-                new LocalCoachReminderDirection("relationship", "点名", "点名回答", "@小美 好问题", 1)
-            ]
-        });
+        var wire = JsonSerializer.Deserialize<LocalCoachReminder>("""
+            {"reminder_id": "r1", "event_type": "high_value_question", "priority": 78, "expires_at_ms": 9000, "main_text": "小美在问价格",
+             "version": 2, "directions": [
+               {"direction_type": "room", "reason": "带动全场", "action_text": "抛给全场", "example_text": "大家觉得呢", "rank": 1},
+               {"direction_type": "relationship", "reason": "点名", "action_text": "点名回答", "example_text": "@小美 好问题", "rank": 1}]}
+            """, new JsonSerializerOptions(JsonSerializerDefaults.Web) { PropertyNamingPolicy = JsonNamingPolicy.SnakeCaseLower })!;
+        var update = ProgressiveReminderController.ToUpdate(wire);
+        Assert.Equal(("r1", 78, 9000L, 2), (update.ReminderId, update.Priority, update.ExpiresAtMs, update.Version));
         Assert.True(update.ExpectsDirections);
-        Assert.Equal(("one_to_one", 1), (update.Directions.Single().DirectionType, update.Directions[0].Rank));
+        Assert.Equal(("one_to_one", "点名回答"), (update.Directions.Single().DirectionType, update.Directions[0].ActionText));
         Assert.False(ProgressiveReminderController.ToUpdate(new LocalCoachReminder { EventType = "audio_failure" }).ExpectsDirections);
     }
 }

@@ -1,6 +1,7 @@
 using System.IO;
 using System.Diagnostics;
 using System.Text.Json;
+using static ZalvoBex.Windows.JsonFields;
 
 namespace LiveCoachAnchorClient.Services;
 
@@ -26,17 +27,6 @@ public sealed record CaptureHealth(
             Flag(root, "capture_succeeded"), Fresh(scene, "at_ms", nowMs), Text(scene, "label"), Number(scene, "confidence"),
             (int)Number(scene, "sample_count"), Flag(scene, "link_mic"), Flag(scene, "pk"));
     }
-
-    private static JsonElement? Field(JsonElement element, string name) =>
-        element.ValueKind == JsonValueKind.Object && element.TryGetProperty(name, out var value) ? value : null;
-
-    private static double Number(JsonElement element, string name) =>
-        Field(element, name) is { ValueKind: JsonValueKind.Number } value ? value.GetDouble() : 0;
-
-    private static bool Flag(JsonElement element, string name) => Field(element, name)?.ValueKind == JsonValueKind.True;
-
-    private static string Text(JsonElement element, string name) =>
-        Field(element, name) is { ValueKind: JsonValueKind.String } value ? value.GetString()! : "";
 
     private static bool Fresh(JsonElement element, string name, long nowMs)
     {

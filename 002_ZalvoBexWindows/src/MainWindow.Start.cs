@@ -116,13 +116,11 @@ public partial class MainWindow
         return form;
     }
 
-    private static JsonElement? ReadJsonField(JsonElement element, string name) =>
-        element.ValueKind == JsonValueKind.Object && element.TryGetProperty(name, out var value) ? value : null;
+    private static JsonElement? ReadJsonField(JsonElement element, string name) => JsonFields.Field(element, name);
 
-    private static string ReadJsonText(JsonElement element, string name) =>
-        ReadJsonField(element, name) is { ValueKind: JsonValueKind.String } value ? value.GetString()! : "";
+    private static string ReadJsonText(JsonElement element, string name) => JsonFields.Text(element, name);
 
-    private static bool ReadJsonBool(JsonElement element, string name) => ReadJsonField(element, name)?.ValueKind == JsonValueKind.True;
+    private static bool ReadJsonBool(JsonElement element, string name) => JsonFields.Flag(element, name);
 
     private static int ReadJsonInt(JsonElement element, string name, int fallback) =>
         ReadJsonField(element, name) is { ValueKind: JsonValueKind.Number } value && value.TryGetInt32(out var number) ? number : fallback;

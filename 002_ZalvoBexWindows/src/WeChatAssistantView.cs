@@ -1,4 +1,5 @@
 using System.Text.Json;
+using static ZalvoBex.Windows.JsonFields;
 
 namespace ZalvoBex.Windows;
 
@@ -43,11 +44,11 @@ internal sealed partial class WeChatAssistantView
         {
             snapshot = snapshot with
             {
-                IsLiving = live.TryGetProperty("is_living", out var living) && living.ValueKind == JsonValueKind.True,
+                IsLiving = Flag(live, "is_living"),
                 Viewers = (int)Number(live, "viewers"),
                 CumulativeViewers = (int)Number(live, "cumulative_viewers"),
                 CumulativeComments = (int)Number(live, "cumulative_comments"),
-                Heat = Number(live, "heat")
+                Heat = (long)Number(live, "heat")
             };
             LastDashboardActivityAtMs = nowMs;
         }
@@ -56,7 +57,7 @@ internal sealed partial class WeChatAssistantView
             snapshot = snapshot with
             {
                 Comments = comments.EnumerateArray()
-                    .Select(item => new WeChatLiveComment(Text(item, "user_name"), Text(item, "content"), Number(item, "timestamp_ms")))
+                    .Select(item => new WeChatLiveComment(Text(item, "user_name"), Text(item, "content"), (long)Number(item, "timestamp_ms")))
                     .ToArray()
             };
             LastMessageActivityAtMs = nowMs;
@@ -66,7 +67,7 @@ internal sealed partial class WeChatAssistantView
             snapshot = snapshot with
             {
                 Gifts = gifts.EnumerateArray()
-                    .Select(item => new WeChatLiveGift(Text(item, "user_name"), Text(item, "gift_name"), (int)Number(item, "count"), Number(item, "timestamp_ms")))
+                    .Select(item => new WeChatLiveGift(Text(item, "user_name"), Text(item, "gift_name"), (int)Number(item, "count"), (long)Number(item, "timestamp_ms")))
                     .ToArray()
             };
             LastMessageActivityAtMs = nowMs;
@@ -76,9 +77,4 @@ internal sealed partial class WeChatAssistantView
         return true;
     }
 
-    private static long Number(JsonElement item, string name) =>
-        item.ValueKind == JsonValueKind.Object && item.TryGetProperty(name, out var value) && value.TryGetInt64(out var number) ? number : 0;
-
-    private static string Text(JsonElement item, string name) =>
-        item.ValueKind == JsonValueKind.Object && item.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.String ? value.GetString()! : "";
 }

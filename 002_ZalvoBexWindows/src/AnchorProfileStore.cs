@@ -33,7 +33,11 @@ public sealed class AnchorProfileStore(string folder)
         File.WriteAllText(FilePath, JsonSerializer.Serialize(context, Options));
     }
 
-    public void ResetAll() => File.Delete(FilePath);
+    public void ResetAll()
+    {
+        // File.Delete throws when the folder itself is missing, as on a fresh install.
+        if (File.Exists(FilePath)) File.Delete(FilePath);
+    }
 
     public static AnchorCoachContext? LoadActiveCoachContext() => new AnchorProfileStore().TryRead();
 

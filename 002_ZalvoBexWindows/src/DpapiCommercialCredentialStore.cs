@@ -34,5 +34,8 @@ internal sealed class DpapiCommercialCredentialStore : ICommercialCredentialStor
         File.WriteAllBytes(FilePath, ProtectedData.Protect(JsonSerializer.SerializeToUtf8Bytes(session), null, DataProtectionScope.CurrentUser));
     }
 
-    public void Clear() => File.Delete(FilePath);
+    public void Clear()
+    {
+        if (File.Exists(FilePath)) File.Delete(FilePath);
+    }
 }

@@ -19,7 +19,7 @@ public sealed record CaptureHealth(
     {
         using var document = JsonDocument.Parse(json);
         var root = document.RootElement;
-        var scene = root.TryGetProperty("scene", out var value) && value.ValueKind == JsonValueKind.Object ? value : default;
+        var scene = Field(root, "scene") ?? default;
         return new CaptureHealth(
             Fresh(root, "written_at_ms", nowMs), Fresh(root, "audio_at_ms", nowMs), Fresh(root, "visual_at_ms", nowMs),
             Fresh(root, "image_at_ms", nowMs), Text(root, "selected_window_title"), Number(root, "visual_brightness"),

@@ -25,6 +25,7 @@ public sealed class ProfileAndSettingsTests : IDisposable
         Assert.Null(store.Load().Baseline);
         store.ResetAll();
         Assert.False(File.Exists(Path.Combine(folder, "profile.json")));
+        new AnchorProfileStore(Path.Combine(folder, "never-created")).ResetAll();
     }
 
     [Fact]

@@ -1,3 +1,4 @@
+// Part of the stand-in for the outside live console: the comments and gifts it shows on /collector.
 namespace LocalStandIns;
 
 public sealed record ConsoleComment(string? UserName, string? Content);

@@ -1,3 +1,4 @@
+// Part of the stand-in for the outside coach relay: the room state it keeps in memory.
 namespace LocalStandIns;
 
 public sealed record LiveComment(string UserName, string Content, long TimestampMs);

@@ -28,7 +28,7 @@ internal sealed class CommercialAccountClient(HttpClient client, ICommercialCred
             try
             {
                 using var document = JsonDocument.Parse(text);
-                if (document.RootElement.TryGetProperty("error", out var error) && error.ValueKind == JsonValueKind.String) return error.GetString();
+                if (JsonFields.Field(document.RootElement, "error") is { ValueKind: JsonValueKind.String } error) return error.GetString();
             }
             catch (JsonException)
             {

@@ -59,7 +59,7 @@ internal sealed partial class WeChatAssistantView(Grid host, Func<WeChatLiveSnap
     private async void OnWebMessage(object? sender, CoreWebView2WebMessageReceivedEventArgs e)
     {
         using var document = JsonDocument.Parse(e.WebMessageAsJson);
-        if (!document.RootElement.TryGetProperty("body", out var body)) return;
+        if (JsonFields.Field(document.RootElement, "body") is not { } body) return;
         if (!AcceptPayload(body, DateTimeOffset.UtcNow.ToUnixTimeMilliseconds())) return;
         try
         {

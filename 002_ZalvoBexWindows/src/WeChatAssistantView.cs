@@ -32,7 +32,7 @@ internal sealed partial class WeChatAssistantView
     public bool AcceptPayload(JsonElement body, long nowMs)
     {
         LastCollectorActivityAtMs = nowMs;
-        if (body.ValueKind != JsonValueKind.Object || !body.TryGetProperty("errcode", out var errcode) || errcode.ValueKind != JsonValueKind.Number) return false;
+        if (Field(body, "errcode") is not { ValueKind: JsonValueKind.Number } errcode) return false;
         if (errcode.GetInt32() != 0)
         {
             ConsecutiveInvalidSessionPayloads++;
@@ -40,7 +40,7 @@ internal sealed partial class WeChatAssistantView
         }
         ConsecutiveInvalidSessionPayloads = 0;
         var snapshot = CurrentSnapshot ?? new WeChatLiveSnapshot(false, 0, 0, 0, 0, [], []);
-        if (body.TryGetProperty("live", out var live) && live.ValueKind == JsonValueKind.Object)
+        if (Field(body, "live") is { ValueKind: JsonValueKind.Object } live)
         {
             snapshot = snapshot with
             {
@@ -52,7 +52,7 @@ internal sealed partial class WeChatAssistantView
             };
             LastDashboardActivityAtMs = nowMs;
         }
-        if (body.TryGetProperty("comments", out var comments) && comments.ValueKind == JsonValueKind.Array)
+        if (Field(body, "comments") is { ValueKind: JsonValueKind.Array } comments)
         {
             snapshot = snapshot with
             {
@@ -62,7 +62,7 @@ internal sealed partial class WeChatAssistantView
             };
             LastMessageActivityAtMs = nowMs;
         }
-        if (body.TryGetProperty("gifts", out var gifts) && gifts.ValueKind == JsonValueKind.Array)
+        if (Field(body, "gifts") is { ValueKind: JsonValueKind.Array } gifts)
         {
             snapshot = snapshot with
             {
@@ -76,5 +76,4 @@ internal sealed partial class WeChatAssistantView
         LastCollectorSnapshotAtMs = nowMs;
         return true;
     }
-
 }

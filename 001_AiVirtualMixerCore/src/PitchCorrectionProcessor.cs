@@ -78,7 +78,7 @@ internal sealed class PitchCorrectionProcessor
         private readonly float[] _analysis = new float[AnalysisSize];
         private readonly float[] _correlations = new float[HopSize + 1];
         private int _position;
-        private int _samples;
+        private long _samples;
 
         public PitchDetector(int sampleRate)
         {

@@ -52,6 +52,8 @@ public sealed class VoiceDspPipeline
             return new DspProcessMetrics(inputPeak, 0f, 0, configuration.PitchCorrection.DetectedPitchHz);
         }
 
+        // A zero channel count is processed as mono, as the configuration built one channel for it.
+        channels = Math.Max(channels, 1);
         // A trailing partial frame (length not a multiple of channels) is left untouched.
         for (var frame = 0; frame + channels <= samples.Length; frame += channels)
         {

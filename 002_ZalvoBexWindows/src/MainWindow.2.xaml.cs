@@ -112,8 +112,9 @@ public partial class MainWindow : Window
         }
         finally
         {
-            // Runs on every exit path, so the overlay never stays stuck in the analyzing state.
-            overlayWindow?.SetBigBoardAnalyzing(false);
+            // Runs on every exit path, so the overlay never stays stuck in the analyzing state; a
+            // probe superseded by a newer one leaves that probe's state alone.
+            if (bigBoardRequestCancellation?.Token == cancellationToken) overlayWindow?.SetBigBoardAnalyzing(false);
         }
     }
     private async Task RefreshWeChatCollectorUiStateAsync()

@@ -43,6 +43,16 @@ public class VoiceDspPipelineTests
     }
 
     [Fact]
+    public void ZeroChannelCountProcessesAsMono()
+    {
+        var input = Signals.Sine(1000f, 0.4f, 0.1);
+        var quieter = Clean with { InputGainDb = -6.0206f };
+        var run = Task.Run(() => Run(quieter, input, 0));
+        Assert.True(run.Wait(TimeSpan.FromSeconds(10)));
+        Assert.Equal(Run(quieter, input).Output, run.Result.Output);
+    }
+
+    [Fact]
     public void MuteZeroesBufferAndReportsInputOnly()
     {
         var (output, metrics) = Run(AudioSettings.Default with { Muted = true }, Signals.Sine(1000f, 0.5f, 0.1));

@@ -43,13 +43,12 @@ public class VoiceDspPipelineTests
     }
 
     [Fact]
-    public void ZeroChannelCountProcessesAsMono()
+    public async Task ZeroChannelCountProcessesAsMono()
     {
         var input = Signals.Sine(1000f, 0.4f, 0.1);
         var quieter = Clean with { InputGainDb = -6.0206f };
-        var run = Task.Run(() => Run(quieter, input, 0));
-        Assert.True(run.Wait(TimeSpan.FromSeconds(10)));
-        Assert.Equal(Run(quieter, input).Output, run.Result.Output);
+        var (output, _) = await Task.Run(() => Run(quieter, input, 0)).WaitAsync(TimeSpan.FromSeconds(10));
+        Assert.Equal(Run(quieter, input).Output, output);
     }
 
     [Fact]

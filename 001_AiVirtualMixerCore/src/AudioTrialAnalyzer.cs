@@ -22,7 +22,6 @@ public sealed class AudioTrialAnalyzer
         double lowEnergy = 0;
         double highEnergy = 0;
         double sibilanceEnergy = 0;
-        int windowCount = 0;
 
         for (int i = 0; i < sampleCount; i++)
         {
@@ -45,7 +44,6 @@ public sealed class AudioTrialAnalyzer
             lowEnergy += GoertzelPower(monoSamples, start, hop, sampleRate, 160f);
             highEnergy += GoertzelPower(monoSamples, start, hop, sampleRate, 1800f);
             sibilanceEnergy += GoertzelPower(monoSamples, start, hop, sampleRate, 7000f);
-            windowCount++;
         }
 
         windows.Sort();
@@ -55,17 +53,17 @@ public sealed class AudioTrialAnalyzer
         int speechIndex = Math.Clamp((int)(windows.Count * 0.90), 0, windows.Count - 1);
         float noise = windows[noiseIndex];
         float rms = MathF.Sqrt((float)(sum / sampleCount));
-        float rmsDb = VoiceDspPipeline.LinearToDb(noise);
-        float rmsTotalDb = VoiceDspPipeline.LinearToDb(rms);
+        float noiseFloorDb = VoiceDspPipeline.LinearToDb(noise);
+        float loudnessDb = VoiceDspPipeline.LinearToDb(rms);
         // The SNR is the overall loudness minus the noise floor, floored at 0.
-        float snr = Math.Max(0, rmsTotalDb - rmsDb);
-        float dynamicRange = VoiceDspPipeline.LinearToDb(windows[speechIndex]) - rmsDb;
+        float snr = Math.Max(0, loudnessDb - noiseFloorDb);
+        float dynamicRange = VoiceDspPipeline.LinearToDb(windows[speechIndex]) - noiseFloorDb;
         // Both band ratios are relative to the 1800 Hz bin. The 1e-6 floor keeps silent input from
         // dividing by zero.
         float lowRatio = (float)(lowEnergy / Math.Max(highEnergy, 1e-6));
         float sibilanceRatio = (float)(sibilanceEnergy / Math.Max(highEnergy, 1e-6));
 
-        return BuildRecommendation(rmsTotalDb, VoiceDspPipeline.LinearToDb(peak), clipped, rmsDb, snr,
+        return BuildRecommendation(loudnessDb, VoiceDspPipeline.LinearToDb(peak), clipped, noiseFloorDb, snr,
             silence / (float)sampleCount * 100f, dynamicRange, lowRatio, sibilanceRatio);
     }
 

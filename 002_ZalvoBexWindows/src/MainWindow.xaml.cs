@@ -91,10 +91,10 @@ public partial class MainWindow
                     HandleWindowAction(payload);
                     break;
                 case "captureScreenshot":
-                    var picturesFolder = Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
+                    var desktopFolder = Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
                     // The name has one-second resolution, so two captures within the same second
                     // map to the same path.
-                    var shotPath = Path.Combine(picturesFolder, $"LiveCoachAnchorClient_{DateTime.Now:yyyyMMdd_HHmmss}.png");
+                    var shotPath = Path.Combine(desktopFolder, $"LiveCoachAnchorClient_{DateTime.Now:yyyyMMdd_HHmmss}.png");
                     await SaveWebViewScreenshotAsync(shotPath);
                     // This is reached only after the save finishes. A failed save produces the
                     // error message instead.

@@ -90,12 +90,12 @@ public partial class MainWindow : Window
                 // The overlay summary appears only for "ready" with a report object. Any other
                 // matched non-error status is still forwarded and also ends polling.
                 if (string.Equals(status, "ready", StringComparison.OrdinalIgnoreCase)
-                    && snapshot.TryGetProperty("report", out var reportView)
-                    && reportView.ValueKind == JsonValueKind.Object)
+                    && snapshot.TryGetProperty("report", out var report)
+                    && report.ValueKind == JsonValueKind.Object)
                 {
                     overlayWindow?.ShowBigBoardSummary(
-                        ReadJsonText(reportView, "overlay_summary"),
-                        ReadJsonText(reportView, "overlay_action"));
+                        ReadJsonText(report, "overlay_summary"),
+                        ReadJsonText(report, "overlay_action"));
                 }
                 break;
             }
@@ -206,7 +206,7 @@ public partial class MainWindow : Window
             : "";
         // Fresh but frozen, motionless, dark frames (brightness under 0.06) are treated as a
         // static preview unless a scene was recognized.
-        var capturedAveragelyDesktop = mediaCaptureHealth.VisualHeartbeatFresh
+        var staticPreview = mediaCaptureHealth.VisualHeartbeatFresh
             && mediaCaptureHealth.ImageFresh
             && mediaCaptureHealth.VisualFrozen
             && mediaCaptureHealth.VisualMotion <= 0.001
@@ -222,7 +222,7 @@ public partial class MainWindow : Window
                 ? localAnalysisEngine.Status
                 : !mediaCaptureHealth.StatusFresh
                     ? "采集引擎已启动，等待真实音画数据"
-                    : capturedAveragelyDesktop
+                    : staticPreview
                         ? "已连接直播伴侣 · 预览画面持续静止或仍在加载，请等人物画面出现"
                         : mediaCaptureHealth.VisualHeartbeatFresh && !mediaCaptureHealth.VisualContentHealthy
                             ? mediaCaptureHealth.VisualBrightness <= 0.005
@@ -276,7 +276,7 @@ public partial class MainWindow : Window
                     : "未检测到麦克风",
                 mediaCaptureRequested = mediaCaptureRequested,
                 mediaCaptureRunning = engineRunning,
-                mediaCaptureActive = mediaCaptureRequested && mediaCaptureHealth.CaptureSucceeded && !capturedAveragelyDesktop,
+                mediaCaptureActive = mediaCaptureRequested && mediaCaptureHealth.CaptureSucceeded && !staticPreview,
                 mediaCaptureSummary = mediaCaptureSummary,
                 mediaCaptureTarget = mediaCaptureHealth.SelectedWindowTitle,
                 mediaCaptureAudio = mediaCaptureHealth.AudioFresh,

@@ -7,12 +7,10 @@ internal sealed class PitchCorrectionProcessor
 {
     private readonly PitchDetector _detector;
     private readonly GranularPitchShifter[] _shifters;
-    private readonly int _sampleRate;
     private float _ratio = 1f;
 
     public PitchCorrectionProcessor(int sampleRate, int channels)
     {
-        _sampleRate = sampleRate;
         _detector = new PitchDetector(sampleRate);
         _shifters = Enumerable.Range(0, Math.Max(1, channels)).Select(_ => new GranularPitchShifter(sampleRate)).ToArray();
     }

@@ -2,7 +2,6 @@ using System.Runtime.InteropServices;
 using AiVirtualMixer.Core;
 using AiVirtualMixer.Core.Platforms;
 using NAudio.CoreAudioApi;
-using NAudio.Wave;
 
 namespace LiveCoachAnchorClient.Services;
 

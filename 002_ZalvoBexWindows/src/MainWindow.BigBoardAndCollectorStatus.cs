@@ -2,22 +2,13 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
-using System.Net.Http.Headers;
 using System.Net.Http.Json;
-using System.Runtime.InteropServices;
-using System.Security.Cryptography;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
-using System.Windows.Interop;
-using System.Windows.Threading;
-using AiVirtualMixer.Core.Models;
-using AiVirtualMixer.Core.Platforms;
-using LiveCoachAnchorClient.Interop;
 using LiveCoachAnchorClient.Platforms;
 using LiveCoachAnchorClient.Services;
-using Microsoft.Web.WebView2.Core;
 
 namespace ZalvoBex.Windows;
 

@@ -4,7 +4,6 @@ using System.Text.Json;
 using System.Threading.Tasks;
 using System.Windows;
 using Microsoft.Web.WebView2.Core;
-using AiVirtualMixer.Runtime;
 using LiveCoachAnchorClient.Wpf.Services;
 
 namespace ZalvoBex.Windows;

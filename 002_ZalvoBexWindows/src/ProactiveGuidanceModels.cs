@@ -1,5 +1,3 @@
-using System.Text.Json;
-
 namespace ZalvoBex.Windows;
 
 internal sealed record CoachVisualState(
@@ -53,11 +51,10 @@ internal sealed record CoachVisualState(
         // Anything unmatched, including empty input, falls back to a waiting idle state with
         // urgency 0 and duration 0. An empty name is reported as "idle", and an unknown one keeps
         // its normalized name.
-        var isWaiting = true;
         // Source matters only here. It sets IsCooldown when it equals WorkDurationEncouragement,
         // ignoring case.
         return Create(string.IsNullOrWhiteSpace(normalized) ? "idle" : normalized, "idle", "normal", "○", 0,
-            "anchor", 0.14, 0, true, isWaiting,
+            "anchor", 0.14, 0, true, isWaiting: true,
             normalizedSource.Equals("WorkDurationEncouragement", StringComparison.OrdinalIgnoreCase));
     }
 

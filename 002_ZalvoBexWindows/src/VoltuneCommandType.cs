@@ -1,7 +1,3 @@
-using System.Collections.Concurrent;
-using System.IO.Pipes;
-using System.Text.Json;
-
 namespace ZalvoBex.Windows;
 
 /// <summary>
